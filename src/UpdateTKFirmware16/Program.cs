@@ -83,6 +83,7 @@ namespace UpdateTKFirmware16
 
 		private static byte[] skipBuffer = new byte[102400];
 
+		[StructLayout(LayoutKind.Sequential)]
 		public class ProcessInfo
 		{
 			public IntPtr hProcess;

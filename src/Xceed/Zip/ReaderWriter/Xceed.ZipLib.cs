@@ -1046,8 +1046,9 @@ namespace Xceed.Zip.ReaderWriter
 
                     // With no data descriptor, the compressed size from the local header limits
                     // what can be read. With a descriptor, the stream is unbounded and the end is
-                    // found by the decompressor.
-                    if (!itemInfo.HasDescriptorHeader)
+                    // found by the decompressor; a Stored item has none, so it keeps the size of
+                    // its local header (InitializeZipReader refuses it without one).
+                    if (!itemInfo.HasDescriptorHeader || itemInfo.CompressionMethod == ZipCompressionMethod.Stored)
                     {
                         long compressedSize = itemInfo.CompressedSize;
 
