@@ -84,27 +84,35 @@ namespace Xceed.Zip
         public override void Read( ItemHeader itemHeader, ItemHeader.TransientData textData, byte[] buffer, int offset, short size, bool fromCentralHeader )
         {
             int end = offset + size;
+            bool local = !fromCentralHeader;
 
             // A local header holds both sizes. A central header holds only the fields whose
             // 4-byte value is 0xFFFFFFFF, in this order.
-            if( ( !fromCentralHeader && size >= 16 ) || ( itemHeader.UncompressedSize == uint.MaxValue && offset + 8 <= end ) )
-            {
-                itemHeader.UncompressedSize = BitConverter.ToInt64( buffer, offset );
-                offset += 8;
-            }
+            if( local || itemHeader.UncompressedSize == uint.MaxValue )
+                itemHeader.UncompressedSize = Zip64ExtraHeader.ReadValue( buffer, ref offset, end, itemHeader.UncompressedSize );
 
-            if( ( !fromCentralHeader && size >= 16 ) || ( itemHeader.CompressedSize == uint.MaxValue && offset + 8 <= end ) )
-            {
-                itemHeader.CompressedSize = BitConverter.ToInt64( buffer, offset );
-                offset += 8;
-            }
+            if( local || itemHeader.CompressedSize == uint.MaxValue )
+                itemHeader.CompressedSize = Zip64ExtraHeader.ReadValue( buffer, ref offset, end, itemHeader.CompressedSize );
 
-            if( fromCentralHeader && itemHeader.LocalHeaderOffset == uint.MaxValue && offset + 8 <= end )
-            {
-                itemHeader.LocalHeaderOffset = BitConverter.ToInt64( buffer, offset );
-            }
+            if( !local && itemHeader.LocalHeaderOffset == uint.MaxValue )
+                itemHeader.LocalHeaderOffset = Zip64ExtraHeader.ReadValue( buffer, ref offset, end, itemHeader.LocalHeaderOffset );
 
             itemHeader.HasZip64ExtraHeader = true;
+        }
+
+        /// <summary>
+        /// The 8-byte value at offset, which replaces the header's value only where that is
+        /// 0xFFFFFFFF.
+        /// </summary>
+        private static long ReadValue( byte[] buffer, ref int offset, int end, long headerValue )
+        {
+            if( offset + 8 > end )
+                return headerValue;
+
+            long value = BitConverter.ToInt64( buffer, offset );
+            offset += 8;
+
+            return ( headerValue == uint.MaxValue ) ? value : headerValue;
         }
 
         protected override byte[] GetData( ItemHeader itemHeader, ItemHeader.TransientData textData, bool forCentralHeader )
