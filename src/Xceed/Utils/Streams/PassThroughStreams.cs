@@ -41,7 +41,7 @@ namespace Xceed.Utils.Streams
 			return read;
 		}
 
-		private long m_position;
+		protected long m_position;
 	}
 
 	/// <summary>

@@ -4,39 +4,17 @@ namespace Xceed.Utils.Streams
 	using System.IO;
 
 	/// <summary>
-	/// Reads its inner stream forward only, seekable or not, and keeps the last WindowSize bytes
-	/// it read, so that its reader can seek back within them. Markers are positions of the
+	/// Reads its inner stream forward only, seekable or not, and keeps at least the last
+	/// WindowSize bytes it read, so that its reader can seek back within them. Its Position is
+	/// the read position, from the start of the inner stream. Markers are positions of the
 	/// stream: they hold no bytes, so what the window keeps stays bounded whatever markers are
 	/// left.
 	/// </summary>
-	internal class SlidingWindowStream : WrapperStream
+	internal class SlidingWindowStream : PositionedStream
 	{
 		public SlidingWindowStream( Stream innerStream )
 			: base( innerStream )
 		{
-		}
-
-		public override bool CanSeek
-		{
-			get
-			{
-				return true;
-			}
-		}
-
-		/// <summary>
-		/// The count of bytes from the start of the inner stream to the read position.
-		/// </summary>
-		public override long Position
-		{
-			get
-			{
-				return m_position;
-			}
-			set
-			{
-				throw new NotSupportedException();
-			}
 		}
 
 		/// <summary>
@@ -134,10 +112,8 @@ namespace Xceed.Utils.Streams
 		public const int WindowSize = 1024 * 1024;
 
 		private byte[] m_buffer = new byte[ 2 * WindowSize ];
-		// Positions in the inner stream of the first byte held, of the byte after the last one held
-		// and of the next byte to read.
+		// Positions in the inner stream of the first byte held and of the byte after the last one.
 		private long m_bufferStart;
 		private long m_bufferEnd;
-		private long m_position;
 	}
 }
