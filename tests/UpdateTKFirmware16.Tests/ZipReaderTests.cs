@@ -27,6 +27,7 @@ namespace UpdateTKFirmware16.Tests
 		[InlineData( "zip", "-q -r -P secret", "secret" )]
 		[InlineData( "zip", "-q -r -Z bzip2", "" )]
 		[InlineData( "7z", "a -tzip -mm=LZMA", "" )]
+		[InlineData( "7z", "a -tzip -mm=LZMA -psecret", "secret" )]
 		public void ReadsEveryItemOfAnArchive( string tool, string options, string password )
 		{
 			string archive = Path.Combine( m_folder.Path, "test.zip" );

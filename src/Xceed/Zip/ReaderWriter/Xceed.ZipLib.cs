@@ -608,7 +608,8 @@ namespace Xceed.Zip.ReaderWriter
                             }
                             else
                             {
-                                compressedSize = itemInfo.CompressedSize;
+                                // Less the 12-byte encryption header that ZCryptStream has read.
+                                compressedSize = itemInfo.CompressedSize - (itemInfo.Encrypted ? 12 : 0);
                                 uncompressedSize = itemInfo.UncompressedSize;
                             }
                             m_compressedStream = new CompressedStream(stream, new Xceed.Compression.ManagedLZMADecompressor(compressedSize, uncompressedSize, LZMAHeaderType.Zip));
