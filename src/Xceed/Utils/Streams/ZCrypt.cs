@@ -148,6 +148,6 @@ namespace Xceed.Utils.Streams
 		217, 143, 10, 254, 185, 27, 114, 29, 237, 8, 27, 5, 64, 11, 96
 		};
 		
-		private const ushort HeaderLength		= 12;
+		internal const ushort HeaderLength		= 12;
 	}
 }

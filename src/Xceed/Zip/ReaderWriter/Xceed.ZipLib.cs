@@ -608,8 +608,8 @@ namespace Xceed.Zip.ReaderWriter
                             }
                             else
                             {
-                                // Less the 12-byte encryption header that ZCryptStream has read.
-                                compressedSize = itemInfo.CompressedSize - (itemInfo.Encrypted ? 12 : 0);
+                                // Less the encryption header that ZCryptStream has read.
+                                compressedSize = itemInfo.CompressedSize - (itemInfo.Encrypted ? ZCrypt.HeaderLength : 0);
                                 uncompressedSize = itemInfo.UncompressedSize;
                             }
                             m_compressedStream = new CompressedStream(stream, new Xceed.Compression.ManagedLZMADecompressor(compressedSize, uncompressedSize, LZMAHeaderType.Zip));
