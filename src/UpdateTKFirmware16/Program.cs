@@ -76,6 +76,9 @@ namespace UpdateTKFirmware16
 		[DllImport("coredll.dll", EntryPoint = "GetExitCodeProcess", SetLastError = true)]
 		public static extern bool GetExitCodeProcess(IntPtr Handle, out int Wait);
 
+		[DllImport("coredll.dll", EntryPoint = "CloseHandle", SetLastError = true)]
+		public static extern bool CloseHandle(IntPtr hObject);
+
 		public static int INFINITY = -1;
 		public static int WAIT_FAILED = -1;
 		public static int WAIT_TIMEOUT = 258;
@@ -608,6 +611,9 @@ namespace UpdateTKFirmware16
 					_mainWD.Refresh();
 				}
 			}
+
+			CloseHandle(pi.hThread);
+			CloseHandle(pi.hProcess);
 
 			WriteToConsoleAndLog("exit code process got");
 

@@ -1,8 +1,8 @@
 /*
  * Stand-in for coredll.dll, the Windows CE system library, on desktop Windows (Wine here).
  * CE's CreateProcess takes the image name and the argument line apart; the desktop
- * CreateProcessA wants one command line and a real STARTUPINFO. GetExitCodeProcess is
- * forwarded to kernel32 (coredll.def).
+ * CreateProcessA wants one command line and a real STARTUPINFO. GetExitCodeProcess and
+ * CloseHandle are forwarded to kernel32 (coredll.def).
  */
 #include <windows.h>
 #include <stdlib.h>

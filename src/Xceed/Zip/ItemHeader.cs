@@ -1193,7 +1193,7 @@ namespace Xceed.Zip
 
             // Merge in the flags calculated from
             // the compression method and level
-            this.GeneralBitFlags |= ItemHeader.ToZipGeneralBitFlags( this.GeneralBitFlags, this.CompressionLevel,
+            this.GeneralBitFlags = ( this.GeneralBitFlags & ~ZipGeneralBitFlags.MaxCompLevel ) | ItemHeader.ToZipGeneralBitFlags( this.GeneralBitFlags, this.CompressionLevel,
              this.CompressionMethod );
 
             this.VersionNeeded = ZipVersionField.VerRecent;
