@@ -329,7 +329,7 @@ namespace Xceed.Zip
                 }
                 else
                 {
-                    m_generalBitFlags = ( ZipGeneralBitFlags )( ( ushort )m_generalBitFlags & ~0x0001 );
+                    m_generalBitFlags &= ~ZipGeneralBitFlags.Encrypted;
                 }
             }
         }
@@ -350,7 +350,7 @@ namespace Xceed.Zip
                 }
                 else
                 {
-                    m_generalBitFlags = ( ZipGeneralBitFlags )( ( ushort )m_generalBitFlags & ~0x0008 );
+                    m_generalBitFlags &= ~ZipGeneralBitFlags.DescriptorHeader;
                 }
             }
         }
@@ -371,7 +371,7 @@ namespace Xceed.Zip
                 }
                 else
                 {
-                    m_generalBitFlags = ( ZipGeneralBitFlags )( ( ushort )m_generalBitFlags & ~0x0800 );
+                    m_generalBitFlags &= ~ZipGeneralBitFlags.LanguageEncoding;
                 }
             }
         }
@@ -392,7 +392,7 @@ namespace Xceed.Zip
                 }
                 else
                 {
-                    m_internalFileAttribs = ( ZipInternalFlags )( ( ushort )m_internalFileAttribs & ~0x0001 );
+                    m_internalFileAttribs &= ~ZipInternalFlags.Text;
                 }
             }
         }

@@ -650,7 +650,7 @@ namespace Xceed.Zip.ReaderWriter
                     // Otherwise, peek at the 4 bytes at the data start. If they are a header
                     // signature, there is no data. The position is restored afterwards, so nothing
                     // is consumed.
-                    if (!isEmpty && itemInfo.CompressionMethod != 0)
+                    if (!isEmpty && itemInfo.CompressionMethod != ZipCompressionMethod.Stored)
                     {
                         ZipSignatureType signatureType = ZipSignatureType.EndHeader;
 
@@ -666,8 +666,8 @@ namespace Xceed.Zip.ReaderWriter
                             else
                             {
                                 // Without a descriptor, the data is empty if it is followed by a
-                                // closing record, or if the value is 0.
-                                isEmpty = (signatureType == ZipSignatureType.EndHeader || signatureType == ZipSignatureType.CentralHeader || signatureType == 0);
+                                // closing record or by the next local header.
+                                isEmpty = (signatureType == ZipSignatureType.EndHeader || signatureType == ZipSignatureType.CentralHeader || signatureType == ZipSignatureType.LocalHeader);
                             }
                         }
 
@@ -710,27 +710,27 @@ namespace Xceed.Zip.ReaderWriter
 
                     switch (headerSignature)
                     {
-                        case 0x02014b50: // central header
+                        case ItemHeader.CentralSignature:
                             signatureType = ZipSignatureType.CentralHeader;
                             break;
 
-                        case 0x08074b50: // data descriptor
+                        case ItemHeader.DescriptorSignature:
                             signatureType = ZipSignatureType.DataDescriptor;
                             break;
 
-                        case 0x04034b50: // local header
+                        case ItemHeader.LocalSignature:
                             signatureType = ZipSignatureType.LocalHeader;
                             break;
 
-                        case 0x06064b50: // Zip64 end header
+                        case ZipEndHeader.Zip64Signature:
                             signatureType = ZipSignatureType.Zip64EndHeader;
                             break;
 
-                        case 0x07064b50: // Zip64 end header locator
+                        case ZipEndHeader.Zip64LocatorSignature:
                             signatureType = ZipSignatureType.Zip64EndHeaderLocator;
                             break;
 
-                        case 0x06054b50: // end header
+                        case ZipEndHeader.Signature:
                             signatureType = ZipSignatureType.EndHeader;
                             break;
 
@@ -899,28 +899,28 @@ namespace Xceed.Zip.ReaderWriter
                     if (currentSignaturePosition <= -1)
                     {
                         // Look for the central file header signature.
-                        searchedSignature = 0x02014b50;
+                        searchedSignature = ItemHeader.CentralSignature;
 
                         currentSignaturePosition = FindSignatureInBuffer(searchedSignature, originalStreamPosition, searcher);
 
                         if (currentSignaturePosition <= -1)
                         {
                             // Look for the Zip64 end of central file header signature.
-                            searchedSignature = 0x06064b50;
+                            searchedSignature = ZipEndHeader.Zip64Signature;
 
                             currentSignaturePosition = FindSignatureInBuffer(searchedSignature, originalStreamPosition, searcher);
 
                             if (currentSignaturePosition <= -1)
                             {
                                 // Look for the Zip64 end of central file header locator signature.
-                                searchedSignature = 0x07064b50;
+                                searchedSignature = ZipEndHeader.Zip64LocatorSignature;
 
                                 currentSignaturePosition = FindSignatureInBuffer(searchedSignature, originalStreamPosition, searcher);
 
                                 if (currentSignaturePosition <= -1)
                                 {
                                     // Look for the end of central file header signature.
-                                    searchedSignature = 0x06054b50;
+                                    searchedSignature = ZipEndHeader.Signature;
 
                                     currentSignaturePosition = FindSignatureInBuffer(searchedSignature, originalStreamPosition, searcher);
                                 }
@@ -971,14 +971,14 @@ namespace Xceed.Zip.ReaderWriter
 
                     if (itemInfo.HasDescriptorHeader)
                     {
-                        searchedSignature = 0x08074b50;
+                        searchedSignature = ItemHeader.DescriptorSignature;
                     }
                     else
                     {
                         switch (itemInfo.CompressionMethod)
                         {
                             default:
-                                searchedSignature = 0x04034b50;
+                                searchedSignature = ItemHeader.LocalSignature;
                                 break;
                         }
                     }
@@ -1000,27 +1000,27 @@ namespace Xceed.Zip.ReaderWriter
                     // The matched signature sets the state for the next read.
                     switch (searchedSignature)
                     {
-                        case 0x02014b50:
+                        case ItemHeader.CentralSignature:
                             m_zipReaderState = ZipReaderState.READ_CENTRAL_HEADER;
                             break;
 
-                        case 0x06064b50:
+                        case ZipEndHeader.Zip64Signature:
                             m_zipReaderState = ZipReaderState.READ_ZIP64_ENDHEADER;
                             break;
 
-                        case 0x07064b50:
+                        case ZipEndHeader.Zip64LocatorSignature:
                             m_zipReaderState = ZipReaderState.READ_ZIP64_ENDHEADER_LOCATOR;
                             break;
 
-                        case 0x06054b50:
+                        case ZipEndHeader.Signature:
                             m_zipReaderState = ZipReaderState.READ_ENDHEADER;
                             break;
 
-                        case 0x08074b50:
+                        case ItemHeader.DescriptorSignature:
                             m_zipReaderState = ZipReaderState.READ_DATA_DESCRIPTOR;
                             break;
 
-                        case 0x04034b50:
+                        case ItemHeader.LocalSignature:
                             m_zipReaderState = ZipReaderState.READ_LOCAL_HEADER;
                             break;
 
