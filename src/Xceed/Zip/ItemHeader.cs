@@ -1205,7 +1205,7 @@ namespace Xceed.Zip
             }
 
             //if it uses zip64 extra headers...
-            if( ( this.CompressedSize >= ( long )UInt32.MaxValue ) || ( this.UncompressedSize >= ( long )UInt32.MaxValue ) || forceZip64 )
+            if( ( this.CompressedSize >= UInt32.MaxValue ) || ( this.UncompressedSize >= UInt32.MaxValue ) || forceZip64 )
             {
                 this.VersionNeeded = ZipVersionField.VerZip64;
             }
@@ -1354,8 +1354,8 @@ namespace Xceed.Zip
 
         public byte[] WriteDescriptorHeader()
         {
-            MemoryStream avc = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter( avc );
+            MemoryStream streamHeader = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter( streamHeader );
 
             try
             {
@@ -1365,8 +1365,8 @@ namespace Xceed.Zip
                 // Streaming always writes 8-byte sizes, because when the local header was written
                 // the final sizes were unknown and Zip64 was forced. The reader relies on the same
                 // rule through HasZip64ExtraHeader.
-                if( ( this.CompressedSize >= ( long )UInt32.MaxValue )
-                     || ( this.UncompressedSize >= ( long )UInt32.MaxValue )
+                if( ( this.CompressedSize >= UInt32.MaxValue )
+                     || ( this.UncompressedSize >= UInt32.MaxValue )
                       || this.Streaming )
                 {
                     writer.Write( ( ulong )this.CompressedSize );
@@ -1384,9 +1384,7 @@ namespace Xceed.Zip
                 writer.Close();
             }
 
-            byte[] header = avc.ToArray();
-
-            return header;
+            return streamHeader.ToArray();
         }
 
         private void ReadExtraHeaders( ExtraHeaderList availableExtraHeaders, byte[] extraField, bool fromCentralHeader, TransientData textData )

@@ -22,11 +22,11 @@ namespace Xceed.Zip.ReaderWriter
         if( m_availableExtraHeaders == null )
         {
           m_availableExtraHeaders = new ExtraHeaderList();
-          m_availableExtraHeaders.Add( ( ExtraHeader )new AesExtraHeader() );
-          m_availableExtraHeaders.Add( ( ExtraHeader )new Zip64ExtraHeader() );
-          m_availableExtraHeaders.Add( ( ExtraHeader )new UnicodeExtraHeader() );
-          m_availableExtraHeaders.Add( ( ExtraHeader )new UTF8FilenameExtraHeader() );
-          m_availableExtraHeaders.Add( ( ExtraHeader )new UTF8CommentExtraHeader() );
+          m_availableExtraHeaders.Add( new AesExtraHeader() );
+          m_availableExtraHeaders.Add( new Zip64ExtraHeader() );
+          m_availableExtraHeaders.Add( new UnicodeExtraHeader() );
+          m_availableExtraHeaders.Add( new UTF8FilenameExtraHeader() );
+          m_availableExtraHeaders.Add( new UTF8CommentExtraHeader() );
         }
 
         return m_availableExtraHeaders;

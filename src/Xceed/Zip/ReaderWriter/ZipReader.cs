@@ -448,10 +448,7 @@ namespace Xceed.Zip.ReaderWriter
 
                         default:
                         {
-                            string errorString = null;
-
-                            throw new ZipReaderException("CompressionMethod " + (errorString != null ? errorString : itemInfo.CompressionMethod + " not supported by ZipReader."));
-
+                            throw new ZipReaderException("CompressionMethod " + itemInfo.CompressionMethod + " not supported by ZipReader.");
                         }
                     }
 
@@ -464,12 +461,7 @@ namespace Xceed.Zip.ReaderWriter
                     if (itemInfo.Encrypted)
                     {
                         bool updateEncriptionKey = false;
-                        string tryPassword = null;
-
-                        if (string.IsNullOrEmpty(tryPassword))
-                        {
-                            tryPassword = m_encryptionPassword;
-                        }
+                        string tryPassword = m_encryptionPassword;
 
                         do
                         {
@@ -525,8 +517,7 @@ namespace Xceed.Zip.ReaderWriter
                                     
                                     default:
                                     {
-                                        string diagnostic = null;
-                                        throw new ZipReaderException("Encryption method " + (diagnostic != null ? diagnostic : itemInfo.EncryptionMethod + " is not supported by ZipReader."));
+                                        throw new ZipReaderException("Encryption method " + itemInfo.EncryptionMethod + " is not supported by ZipReader.");
                                     }
                                 }
                             }
@@ -567,9 +558,7 @@ namespace Xceed.Zip.ReaderWriter
 
                     m_startOfDataPosition = m_slidingWindowStream.AddRelativePosition();
 
-                    int extraOffset = 0;
-
-                    isEmptyFile = isEmptyFile || IsEmptyFile(itemInfo, extraOffset);
+                    isEmptyFile = isEmptyFile || IsEmptyFile(itemInfo, 0);
 
                     Stream innerStream;
 
@@ -841,7 +830,7 @@ namespace Xceed.Zip.ReaderWriter
 
             internal void OnByteProgression()
                 {
-                    if (ByteProgression is null == false)
+                    if (ByteProgression != null)
                     {
                         ZipReaderByteProgressionEventArgs eventArgs = null;
 
@@ -857,17 +846,12 @@ namespace Xceed.Zip.ReaderWriter
                         }
 
                         ByteProgression(this, eventArgs);
-                        eventArgs = null;
                     }
                 }
 
             internal int Read(byte[] buffer, int offset, int count)
                 {
-                    int totalBytesRead = 0;
-
-                    totalBytesRead = m_slidingWindowStream.Read(buffer, offset, count);
-
-                    return totalBytesRead;
+                    return m_slidingWindowStream.Read(buffer, offset, count);
                 }
 
             internal void CentralHeaderReached()
@@ -1033,12 +1017,9 @@ namespace Xceed.Zip.ReaderWriter
 
             internal Stream GetRawInnerStream()
                 {
-                    Stream innerStream = m_slidingWindowStream;
                     // The wrapper lets decryption and decompression streams be closed without
                     // closing the sliding window.
-                    innerStream = new TransientStream(innerStream);
-
-                    return innerStream;
+                    return new TransientStream(m_slidingWindowStream);
                 }
 
             internal Stream GetUnzipStream(ReaderWriterItemInfo itemInfo)
@@ -1051,9 +1032,7 @@ namespace Xceed.Zip.ReaderWriter
                     // its local header (InitializeZipReader refuses it without one).
                     if (!itemInfo.HasDescriptorHeader || itemInfo.CompressionMethod == ZipCompressionMethod.Stored)
                     {
-                        long compressedSize = itemInfo.CompressedSize;
-
-                        innerStream = new WindowStream(innerStream, compressedSize);
+                        innerStream = new WindowStream(innerStream, itemInfo.CompressedSize);
                     }
 
                     return innerStream;
