@@ -140,11 +140,11 @@ namespace UpdateTKFirmware16
 			}
 
 
-			var mrt = new Quarerio.Public.Stopwatch();
-			mrt.Reset();
-			mrt.Start();
+			var startDelayStopwatch = new Quarerio.Public.Stopwatch();
+			startDelayStopwatch.Reset();
+			startDelayStopwatch.Start();
 
-			while (mrt.ElapsedMilliseconds < _StartDelay * 1000)
+			while (startDelayStopwatch.ElapsedMilliseconds < _StartDelay * 1000)
 			{
 				Thread.Sleep(1000);
 		 
@@ -669,9 +669,7 @@ namespace UpdateTKFirmware16
                                 CurrentName = zilh.FileName;
                             }
 
-                            bool CurrentExtractFile = false;
-
-                            CurrentExtractFile = PatternMatcher.StrictMatchPattern(Source, CurrentName);
+                            bool CurrentExtractFile = PatternMatcher.StrictMatchPattern(Source, CurrentName);
 
                             if (HasParentSegment(CurrentName))
                             {
