@@ -229,8 +229,8 @@ namespace Xceed.Zip.ReaderWriter
                             m_zipReaderState = ZipReaderState.INTIALIZE_ZIP_READER;
                         }
 
-                        // WinZip AES entries get no ChecksumStream (see line 562), so the CRC
-                        // check is only made for other entries.
+                        // WinZip AES entries get no ChecksumStream (see InitializeZipReader), so
+                        // the CRC check is only made for other entries.
                         if (!m_currentItemInfo.Encrypted || (m_currentItemInfo.Encrypted && m_currentItemInfo.EncryptionMethod != EncryptionMethod.WinZipAes))
                         {
                             // Checksum is an int and Crc32 is cast to int, so the two 32-bit
@@ -407,7 +407,7 @@ namespace Xceed.Zip.ReaderWriter
             internal void InitializeZipReader(ReaderWriterItemInfo itemInfo)
                 {
                     // The first check, with offset 0, runs before any encryption header is
-                    // consumed. Line 512 checks again at the data start.
+                    // consumed. A second check follows at the data start.
                     bool isEmptyFile = this.IsEmptyFile(itemInfo, 0);
 
                     CompressionMethod compressionMethod = CompressionMethod.Deflated;
@@ -455,7 +455,7 @@ namespace Xceed.Zip.ReaderWriter
                     Stream stream = GetUnzipStream(itemInfo);
 
                     // Marks the start of the item's data so each password attempt can rewind
-                    // there. It is removed at line 506 whatever the outcome.
+                    // there. It is removed once the password check is done.
                     object originalStreamPosition = m_slidingWindowStream.AddRelativePosition();
 
                     if (itemInfo.Encrypted)
@@ -934,7 +934,8 @@ namespace Xceed.Zip.ReaderWriter
 
                     if (searcher.Find(signature))
                     {
-                        // The position is measured from the start of the stream (line 41).
+                        // The position is measured from the start of the stream (the
+                        // constructor's marker).
                         signaturePosition = m_slidingWindowStream.GetRelativePosition(m_innerStreamPosition);
                     }
                     else
