@@ -1328,25 +1328,25 @@ namespace Xceed.Zip
             {
                 // The descriptor values didn't match the
                 // ones read from the zip file!
-                bool errorFound;
+                bool descriptorAccepted;
 
-                // A descriptor that disagrees is accepted in non-streaming mode, and the
-                // descriptor values overwrite the header values. In streaming mode the same
-                // mismatch returns true, and the properties are still overwritten.
+                // In streaming mode the local header could not hold the final values, so a
+                // descriptor that disagrees is accepted and true is returned; otherwise false is
+                // returned. Either way the descriptor values overwrite the header values.
                 if( this.Streaming )
                 {
-                    errorFound = true;
+                    descriptorAccepted = true;
                 }
                 else
                 {
-                    errorFound = false;
+                    descriptorAccepted = false;
                 }
 
                 this.Crc32 = crc32;
                 this.CompressedSize = compressedSize;
                 this.UncompressedSize = uncompressedSize;
 
-                return errorFound;
+                return descriptorAccepted;
             }
 
             return true;
